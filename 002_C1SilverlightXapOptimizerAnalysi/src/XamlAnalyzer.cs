@@ -1,0 +1,389 @@
+namespace C1.Silverlight.XapOptimizer.Analysis
+{
+    using System.Collections.Generic;
+    using System.Text.RegularExpressions;
+    using System.Xml.Linq;
+    using Mono.Cecil;
+    using System;
+    using System.Linq;
+
+    /// <summary>
+    /// This class implements the functionality to analyze the nodes within a Xaml document.
+    /// </summary>
+    public class XamlAnalyzer
+    {
+        private XElement xaml;
+        private AssemblyDefinition assembly;
+        private string resourceName;
+        private ProgressHelper progress;
+        private IEnumerable<AssemblyDefinition> assemblies;
+
+        private Dictionary<string, List<Item>> UriNamespacesDictionary = new Dictionary<string, List<Item>>();
+
+        public struct Item
+        {
+            public AssemblyDefinition Assembly;
+            public string ClrNamespace;
+        }
+
+        /// <summary>
+        /// Creates a new instance of the <see cref="XamlAnalyzer"/> class.
+        /// </summary>
+        /// <param name="xaml">The Xaml element that this instance will work with.</param>
+        /// <param name="assembly">The assembly that this instance will work with.</param>
+        /// <param name="assemblies">The assemblies to work with.</param>
+        /// <param name="resourceName">The name of the resource that contains the specified <paramref name="xaml"/> element.</param>
+        /// <param name="progress">The progress.</param>
+        public XamlAnalyzer(XElement xaml, AssemblyDefinition assembly, string resourceName, IEnumerable<AssemblyDefinition> assemblies, ProgressHelper progress)
+        {
+            this.xaml = xaml;
+            this.assembly = assembly;
+            this.resourceName = resourceName;
+            this.assemblies = assemblies;
+            this.progress = progress;
+
+            #region fill uriNamespaces from assemblies
+            // Builds the URI-to-namespace map once per analyzer from XmlnsDefinitionAttribute,
+            // whose first argument is the XML namespace URI and second the CLR namespace.
+            foreach (var mAssembly in assemblies)
+            {
+                for (int i = 0; i < mAssembly.CustomAttributes.Count; i++)
+                {
+                    var ca = mAssembly.CustomAttributes[i];
+                    if (ca.Constructor.DeclaringType.FullName == "System.Windows.Markup.XmlnsDefinitionAttribute")
+                    {
+                        var cArgUri = ca.ConstructorArguments[0];
+                        var uri = (string)cArgUri.Value;
+                        Item item;
+                        item.ClrNamespace = (string)ca.ConstructorArguments[1].Value;
+                        item.Assembly = mAssembly;
+                        List<Item> items;
+                        if (!UriNamespacesDictionary.TryGetValue(uri, out items))
+                        {
+                            items = new List<Item>();
+                            UriNamespacesDictionary[uri] = items;
+                        }
+                        items.Add(item);
+                    }
+                }
+            }
+            #endregion
+        }
+
+        /// <summary>
+        /// Matches the "clr-namespace:Ns;assembly=Asm" form of an XML namespace; the assembly part
+        /// is optional and, when absent, the type is looked up in the analyzer's own assembly.
+        /// </summary>
+        private static Regex clrNamespaceRegex = new Regex(@"clr-namespace\s*:\s*(?<namespace>[\w\.]+)\s*(;\s*assembly\s*=\s*(?<assembly>[\w\.]+)\s*)?");
+
+        /// <summary>
+        /// Returns the <see cref="TypeDefinition"/> object associated with the specified identifier.
+        /// </summary>
+        /// <param name="name">This parameter cannot be <c>null</c>.</param>
+        /// <returns><c>Null</c> when the type definition doesn't correspond to the specified name.</returns>
+        public TypeDefinition FindType(XName name)
+        {
+            var match = clrNamespaceRegex.Match(name.NamespaceName);
+            if (match.Success)
+            {
+                AssemblyDefinition asm;
+                {
+                    var assemblyName = match.Groups["assembly"];
+                    if (assemblyName.Success)
+                    {
+                        // An assembly named in the mapping but not among the given assemblies
+                        // yields null instead of a search elsewhere.
+                        asm = assemblies.Where(x => x.Name.Name == assemblyName.Value).FirstOrDefault();
+                        if (asm == null)
+                        {
+                            return null;
+                        }
+                    }
+                    else
+                    {
+                        asm = this.assembly;
+                    }
+                }
+                return asm.MainModule.GetType(match.Groups["namespace"].Value + "." + name.LocalName);
+            }
+            else
+            {
+                List<Item> items;
+                // Namespaces that are not clr-namespace mappings are resolved through
+                // XmlnsDefinitionAttribute entries; one URI may map to several CLR namespaces
+                // across assemblies, and the first that defines the type wins.
+                if (UriNamespacesDictionary.TryGetValue(name.NamespaceName, out items))
+                {
+                    foreach (var mItem in items)
+                    {
+                        var type = mItem.Assembly.MainModule.GetType(mItem.ClrNamespace + "." + name.LocalName);
+                        if (type != null)
+                        {
+                            return type;
+                        }
+                    }
+                }
+                return null;
+            }
+
+        }
+
+        /// <summary>
+        /// Returns a sequence containing all type references within the specified Xaml element.
+        /// This sequence also includes all referenced types of sub objects as well as property values of the specified Xaml element.
+        /// </summary>
+        /// <returns>The enumerable is never <c>null</c>.</returns>
+        public IEnumerable<TypeReference> GetReferencedTypes()
+        {
+            // The x:Class attribute names the code-behind type of the markup, which lives in the
+            // analyzer's own assembly.
+            var classAttribute = xaml.Attribute(XNamespace.Get("http://schemas.microsoft.com/winfx/2006/xaml") + "Class");
+            if (classAttribute != null)
+            {
+                var classType = assembly.MainModule.GetType(classAttribute.Value);
+                if (classType != null)
+                {
+                    yield return classType;
+                }
+            }
+
+            foreach (XElement element in xaml.Descendants())
+            {
+                var type = FindType(element.Name);
+                if (type != null)
+                {
+                    yield return type;
+                }
+
+                foreach (var attb in element.Attributes())
+                {
+                    var attbType = GetReferencedTypeIdentifierFromAttribute(attb);
+                    if (attbType != null)
+                    {
+                        yield return attbType;
+                    }
+                    var attachedType = GetReferencedAttachedPropertyType(attb);
+                    if (attachedType != null)
+                    {
+                        yield return attachedType;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Guess the referenced type from the specified <paramref name="attribute"/>.
+        /// </summary>
+        /// <param name="attribute">The attribute that will be checked.</param>
+        /// <returns><c>Null</c> if the type reference couldn't be recognized.</returns>
+        public TypeDefinition GetReferencedTypeIdentifierFromAttribute(XAttribute attribute)
+        {
+            string attbVal = attribute.Value;
+            if (string.IsNullOrEmpty(attbVal))
+            {
+                return null;
+            }
+            // Treats any "prefix:Name" inside an attribute value as a possible type name, such as
+            // in a TargetType or x:Type value; the prefix must be declared in scope, otherwise no
+            // type is reported.
+            Match match = Regex.Match(attbVal, @"(?<prefix>[a-zA-Z0-9]+):(?<value>[a-zA-Z0-9_\-\.]+)");
+            if (match.Success)
+            {
+                var prefix = attribute.Parent.GetNamespaceOfPrefix(match.Groups["prefix"].Value);
+                if (prefix == null)
+                {
+                    return null;
+                }
+                else
+                {
+                    return FindType(prefix + match.Groups["value"].Value);
+                }
+            }
+            return null;
+        }
+
+        public TypeDefinition GetReferencedAttachedPropertyType(XAttribute attribute)
+        {
+            var setterAttachedPropType = GetSetterReferencedAttachedPropertyType(attribute);
+            if (setterAttachedPropType != null)
+            {
+                return setterAttachedPropType;
+            }
+            // An attribute named "Owner.Property" is an attached property, and the part before the
+            // first dot is the owning type. A dot at position 0 or no dot yields null.
+            string attRuns = attribute.Name.LocalName;
+            int i = attRuns.IndexOf('.');
+            if (i < 1)
+            {
+                return null;
+            }
+            string attRTypeName = attRuns.Substring(0, i);
+            return FindType(attribute.Name.Namespace + attRTypeName);
+        }
+
+        public TypeDefinition GetSetterReferencedAttachedPropertyType(XAttribute attribute)
+        {
+            if (attribute == null)
+            {
+                return null;
+            }
+            // A Setter's Property value can name an attached property as "prefix:Owner.Property";
+            // the owner type is taken from before the dot. The element and attribute names are
+            // compared case-insensitively.
+            if (attribute.Parent.Name.LocalName.ToLower() != "setter")
+            {
+                return null;
+            }
+            if (attribute.Name.LocalName.ToLower() != "property")
+            {
+                return null;
+            }
+            if (string.IsNullOrEmpty(attribute.Value))
+            {
+                return null;
+            }
+            var split = attribute.Value.Split(':');
+            // Values with no prefix or with more than one colon are not treated as attached
+            // properties.
+            if (split.Length == 2)
+            {
+                var prefix = attribute.Parent.GetNamespaceOfPrefix(split[0]);
+                if (prefix == null)
+                {
+                    return null;
+                }
+                else
+                {
+                    int dot = split[1].IndexOf('.');
+                    if (dot < 1)
+                    {
+                        return null;
+                    }
+                    return FindType(prefix + split[1].Substring(0, dot));
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Property-element syntax such as &lt;Grid.RowDefinitions&gt; is handled the same way as
+        /// attached-property attributes, using the element's own namespace.
+        /// </summary>
+        public TypeDefinition GetReferencedAttachedPropertyType(XElement element)
+        {
+            string elRuns = element.Name.LocalName;
+            int i = elRuns.IndexOf('.');
+            if (i < 1)
+            {
+                return null;
+            }
+            string elRTypeName = elRuns.Substring(0, i);
+            return FindType(element.Name.Namespace + elRTypeName);
+        }
+
+        /// <summary>
+        /// Creates a new <see cref="XamlDependencyNode"/> object for every single xaml element within the current xaml element.
+        /// </summary>
+        /// <param name="context">Dependency analysis context where the nodes should be added.</param>
+        public void CreateNodes(DependencyAnalysisContext context)
+        {
+            // Only direct children become nodes, so each top-level resource or element of the
+            // document is trimmed as a unit.
+            foreach (var element in xaml.Elements())
+            {
+                XamlDependencyNode node = new XamlDependencyNode(this, element, assembly, resourceName);
+                context.Add(node);
+            }
+        }
+
+        /// <summary>
+        /// Sets up the dependency hierarchy of all xaml nodes.
+        /// </summary>
+        /// <param name="context">
+        /// The dependency analysis context that keeps track of the specified set of 
+        /// types and their dependencies across all analyzers.
+        /// </param>
+        /// <exception cref="ArgumentNullException">
+        /// The <paramref name="context"/> parameter is <c>null</c>.
+        /// </exception>
+        public void AddChildNodes(DependencyAnalysisContext context)
+        {
+            if (context == null)
+            {
+                throw new ArgumentNullException("context");
+            }
+
+            this.progress.ReportProgress(0);
+            this.progress.ReportProgress(25);
+            var progress = new ProgressHelper(75);
+            progress.ProgressChanged += (sender, args) =>
+            {
+                this.progress.ReportProgress(25 + args.ProgressPercentage);
+            };
+            int counter = 1;
+            foreach (var node in context.XamlDependencyNodes.Where(x => x.Assembly == this.assembly).Where(x => x.ResourceName == resourceName))
+            {
+                var element = node.Element;
+                // A node without a key is linked from its target type, so the implicit style or
+                // template is kept whenever that type is kept.
+                if (node.Key == null)
+                {
+                    if (node.TargetType != null)
+                    {
+                        DependencyNode.Link(context.Get(node.TargetType), node);
+                    }
+                }
+                // Everything inside the node, the node's own element included, contributes
+                // dependencies to that one node.
+                foreach (var element1 in element.DescendantsAndSelf())
+                {
+                    var type = FindType(element1.Name);
+                    if (type != null)
+                    {
+                        DependencyNode.Link(node, context.Get(type));
+                    }
+                    foreach (var attb in element1.Attributes())
+                    {
+                        // Each StaticResource key used in an attribute links to every node
+                        // registered under that key, as a key can appear in several resources.
+                        var matches = Regex.Matches(attb.Value, @"{\s*StaticResource\s+([^}\s]*)");
+                        foreach (Match m in matches)
+                        {
+                            var tgts = context.GetByKey(m.Groups[1].Value);
+                            foreach (var tgt in tgts)
+                            {
+                                DependencyNode.Link(node, tgt);
+                            }
+                        }
+                    }
+                    AnalyzeAttachedPropertiesDependencies(context, node, element1);
+                }
+                progress.ReportProgress(100 * (counter++ / xaml.Elements().Count()));
+            }
+            this.progress.ReportProgress(100);
+        }
+
+        private void AnalyzeAttachedPropertiesDependencies(DependencyAnalysisContext context, DependencyNode currentNode, XElement currentElement)
+        {
+            var atts = currentElement.Attributes();
+            foreach (var attribute in atts)
+            {
+                var attachedPropType = GetReferencedAttachedPropertyType(attribute);
+                if (attachedPropType != null)
+                {
+                    DependencyNode.Link(currentNode, context.Get(attachedPropType));
+                }
+            }
+
+            var elements = currentElement.Elements();
+            foreach (var element in elements)
+            {
+                var attachedPropType = GetReferencedAttachedPropertyType(element);
+                if (attachedPropType != null)
+                {
+                    DependencyNode.Link(currentNode, context.Get(attachedPropType));
+                }
+            }
+        }
+    }
+}
