@@ -73,7 +73,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                 // caller has enumerated every type reference; stopping early leaves
                 // reflectionSources incomplete.
                 yield return refType;
-                progress1.ReportProgress(100 * (++icurr / count));
+                progress1.ReportProgress(100 * ++icurr / count);
             }
 
             var progress2 = new ProgressHelper(50);
@@ -151,7 +151,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
             foreach (var item in topLevelTypes)
             {
                 context.Create(item);
-                progress.ReportProgress(100 * (i1++ / topLevelTypes.Count));
+                progress.ReportProgress(100 * i1++ / topLevelTypes.Count);
             }
             var progress1 = new ProgressHelper(75);
             progress1.ProgressChanged += (sender, args) =>
@@ -169,7 +169,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                 {
                     LinkTypeWithGenericArguments(context, refTypesNode, refType);
                 }
-                progress1.ReportProgress(100 * (i2++ / topLevelTypes.Count));
+                progress1.ReportProgress(100 * i2++ / topLevelTypes.Count);
             }
             this.progress.ReportProgress(100);
         }

@@ -358,7 +358,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                     }
                     AnalyzeAttachedPropertiesDependencies(context, node, element1);
                 }
-                progress.ReportProgress(100 * (counter++ / xaml.Elements().Count()));
+                progress.ReportProgress(100 * counter++ / xaml.Elements().Count());
             }
             this.progress.ReportProgress(100);
         }

@@ -191,7 +191,7 @@ namespace C1.Silverlight.XapOptimizer
             fileInfo = new FileInfo(xapFile);
             // A new GUID folder for each instance keeps separate runs from sharing extracted
             // files.
-            this.TemporaryStore = String.Format("{0}\\XapOptimizer\\{1}", Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Guid.NewGuid().ToString());
+            this.TemporaryStore = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "XapOptimizer", Guid.NewGuid().ToString());
         }
 
         #endregion
@@ -213,7 +213,7 @@ namespace C1.Silverlight.XapOptimizer
         {
             // Returns without error if the folder already exists.
             Directory.CreateDirectory(TemporaryStore);
-            string localFile = String.Format("{0}\\{1}", TemporaryStore, fileInfo.Name);
+            string localFile = Path.Combine(TemporaryStore, fileInfo.Name);
 
             // When false, the copy made by an earlier call must already be in the temporary store.
             if (copyInputFile)
@@ -225,11 +225,11 @@ namespace C1.Silverlight.XapOptimizer
             using (C1ZipFile zip = new C1ZipFile(localFile))
             {
                 // Extract a folder (without subdirectory)
-                zip.Entries.ExtractFolder(String.Format("{0}\\XAP", TemporaryStore));
+                zip.Entries.ExtractFolder(Path.Combine(TemporaryStore, "XAP"));
             }
 
             // Reading AppManifestXaml file to get the entrypoint assemlby name.
-            manifest = new XapManifest(String.Format("{0}\\XAP\\AppManifest.xaml", this.TemporaryStore));
+            manifest = new XapManifest(Path.Combine(this.TemporaryStore, "XAP", "AppManifest.xaml"));
         }
 
         #endregion
@@ -257,7 +257,7 @@ namespace C1.Silverlight.XapOptimizer
 
                 zip.CompressionLevel = CompressionLevelEnum.Highest;
 
-                DirectoryInfo folder = new DirectoryInfo(String.Format("{0}\\XAP", TemporaryStore));
+                DirectoryInfo folder = new DirectoryInfo(Path.Combine(TemporaryStore, "XAP"));
                 // Adds the whole unpacked XAP folder, including changes made to its files since
                 // extraction.
                 zip.Entries.AddFolder(folder.FullName);

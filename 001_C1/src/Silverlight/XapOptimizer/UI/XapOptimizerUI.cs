@@ -22,8 +22,8 @@ namespace C1.Silverlight.XapOptimizer.UI
 
         #region Manifests with essential information required for scan
 
-        private XapFileHelper xapHelper;
-        private List<AssemblyWithPath> _assemblies;
+        internal XapFileHelper xapHelper;
+        internal List<AssemblyWithPath> _assemblies;
 
         #endregion
 
@@ -160,7 +160,7 @@ namespace C1.Silverlight.XapOptimizer.UI
             {
                 // Must match the folder that XapFileHelper.Extract unpacks into
                 // (TemporaryStore\XAP).
-                String assemblyFilePath = String.Format("{0}\\XAP\\{1}", xapHelper.TemporaryStore, part.Source);
+                String assemblyFilePath = Path.Combine(xapHelper.TemporaryStore, "XAP", part.Source);
                 AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(assemblyFilePath, new ReaderParameters()
                     {
                         AssemblyResolver = resolver,
