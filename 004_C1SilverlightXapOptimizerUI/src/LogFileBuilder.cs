@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
+using C1.Silverlight.XapOptimizer.Exceptions;
 
 namespace C1.Silverlight.XapOptimizer.UI
 {

@@ -46,7 +46,7 @@ namespace XapOptimizer.Tests
             types.Remove(types[0]);
             Assert.Null(types["A.B.C,D"]);
             types.Remove("A.B.E,D");
-            Assert.Equal(0, types.Count);
+            Assert.Empty(types);
         }
 
         [Fact]
@@ -60,7 +60,7 @@ namespace XapOptimizer.Tests
 
             resources.Remove(resources[0]);
             resources.RemoveAt(0);
-            Assert.Equal(0, resources.Count);
+            Assert.Empty(resources);
         }
     }
 }

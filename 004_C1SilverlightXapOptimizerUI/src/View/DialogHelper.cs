@@ -83,7 +83,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View
                 dialog.FileName = defaultFileName;
                 // Path.GetDirectoryName returns an empty string for a bare file name, and then the
                 // dialog's usual starting folder applies.
-                dialog.InitialDirectory = Path.GetDirectoryName(defaultFileName);
+                dialog.InitialDirectory = System.IO.Path.GetDirectoryName(defaultFileName);
             }
 
             // AddExtension appends the extension of the selected filter. "All Files" gives no

@@ -330,7 +330,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 				// The suggested name is the package file name without its extension.
 				if (String.IsNullOrEmpty(XapOptimizerProject.Current.ProjectFile))
 				{
-					String projectName = Path.GetFileNameWithoutExtension(XapOptimizerProject.Current.Optimizer.XapFilePath);
+					String projectName = System.IO.Path.GetFileNameWithoutExtension(XapOptimizerProject.Current.Optimizer.XapFilePath);
 					String projectFile = DialogHelper.SaveProjectDialog(projectName);
 					if (!String.IsNullOrEmpty(projectFile))
 					{
@@ -362,7 +362,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 			{
 				String projectName = XapOptimizerProject.Current.ProjectFile;
 				if (String.IsNullOrEmpty(projectName))
-					projectName = Path.GetFileNameWithoutExtension(XapOptimizerProject.Current.Optimizer.XapFilePath);
+					projectName = System.IO.Path.GetFileNameWithoutExtension(XapOptimizerProject.Current.Optimizer.XapFilePath);
 				String projectFile = DialogHelper.SaveProjectDialog(projectName);
 				if (!String.IsNullOrEmpty(projectFile))
 				{

@@ -38,7 +38,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
 		{
 			LicenseInfo lic = XapOptimizerLicensing.GetLicense();
 
-			if (lic.LicenseStatus == LicenseStatus.NoRestrictions)
+			if (lic.LicenseStatus == LicenseStatus.Valid)
 			{
 				this.txtLicenseName.Text = lic.License.UserName;
 				this.txtLicenseNumber.Text = lic.License.Key;

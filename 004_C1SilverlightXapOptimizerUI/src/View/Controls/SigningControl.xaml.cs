@@ -15,7 +15,6 @@ using System.Globalization;
 using Microsoft.Win32;
 using Microsoft.Windows.Controls;
 using C1.Silverlight.XapOptimizer.Signing;
-using C1.Silverlight.XapOptimizer.Utilities;
 using Mono.Cecil;
 
 namespace C1.Silverlight.XapOptimizer.UI.View.Controls

@@ -143,8 +143,6 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
         /// <param name="e"></param>
         private void SaveProject_Click(object sender, RoutedEventArgs e)
         {
-            // The Save menu item in the layout is not wired to this handler. Only Save As and
-            // Close have handlers there.
             OnProjectSave();
         }
 
@@ -225,7 +223,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
 
                 // FileInfo.Length throws FileNotFoundException when the path does not exist, so
                 // the caller must pass a file that is present on disk.
-                var fileSizeKb = new FileInfo(xapFile).Length.FormatKb();
+                var fileSizeKb = LogFileBuilder.Format(new FileInfo(xapFile).Length);
                 // The resource format receives the full path as {0} and the formatted size as {1}.
                 // The text is trimmed with an ellipsis, so the tooltip carries the full path.
                 InfoText.Text = string.Format(CultureInfo.CurrentUICulture, Properties.Resources.TABS_INFO_SELECTED_FILE, xapFile, fileSizeKb);

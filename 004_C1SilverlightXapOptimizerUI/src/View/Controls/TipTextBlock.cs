@@ -22,7 +22,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
             binding.Source = Settings.Default;
             // The converter maps the setting's value to a Visibility, so tips appear or disappear
             // as soon as the setting changes.
-            binding.Converter = new ToVisibilityConverter();
+            binding.Converter = new BooleanToVisibilityConverter();
             SetBinding(VisibilityProperty, binding);
         }
     }
