@@ -5,6 +5,7 @@ using System.Linq;
 using System.Xml.Linq;
 using C1.Silverlight.XapOptimizer;
 using C1.Silverlight.XapOptimizer.Analysis;
+using C1.Silverlight.XapOptimizer.Exceptions;
 using C1.Silverlight.XapOptimizer.Licensing;
 using C1.Silverlight.XapOptimizer.UI;
 using Mono.Cecil;
@@ -28,6 +29,9 @@ namespace XapOptimizer.Tests
                 Assert.Equal(new FileInfo(output).Length, size);
                 using (var zip = ZipFile.OpenRead(output))
                     Assert.Contains(zip.Entries, e => e.FullName == "AppManifest.xaml");
+
+                var unwritable = Assert.Throws<FileException>(() => helper.Compress(Path.Combine(package.Folder, "missing", "Out.xap")));
+                Assert.Equal(FileException.ErrorCode.CannotOpenOutputFile, unwritable.Code);
 
                 helper.Clean();
                 Assert.False(Directory.Exists(helper.TemporaryStore));
