@@ -6,6 +6,7 @@ using System.Linq;
 using System.Resources;
 using System.Threading;
 using System.Windows;
+using System.Windows.Threading;
 using C1.Silverlight.XapOptimizer.UI.Properties;
 using C1.Silverlight.XapOptimizer.UI.View;
 
@@ -64,6 +65,18 @@ namespace C1.Silverlight.XapOptimizer.UI
         }
 
         /// <summary>
+        /// Shows an error that no handler took and keeps the window open: an ApplicationException
+        /// carries a message meant for the user, anything else is unexpected.
+        /// </summary>
+        private void HandleDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+        {
+            string message = String.IsNullOrEmpty(e.Exception.Message) ? UI.Properties.Resources.EXCEPTION_GENERIC_MESSAGE : e.Exception.Message;
+            WriteMessage(e.Exception is ApplicationException ? message
+                : String.Format(CultureInfo.CurrentUICulture, UI.Properties.Resources.UNEXPECTED_EXCEPTION_FMT, message), true);
+            e.Handled = true;
+        }
+
+        /// <summary>
         /// Gets the version of the assembly that holds the type.
         /// </summary>
         public static string GetVersionNumber(Type type)
@@ -99,7 +112,7 @@ namespace C1.Silverlight.XapOptimizer.UI
                 worker.ProgressChanged += (s, e) => Console.WriteLine(UI.Properties.Resources.CMD_LOADING_STATUS_FMT, e.ProgressPercentage);
                 Console.WriteLine(UI.Properties.Resources.CMD_LOADING_STATUS);
                 if (isProject)
-                    XapOptimizerProject.Load(args[0], worker, true);
+                    XapOptimizerProject.Load(System.IO.Path.GetFullPath(args[0]), worker, true);
                 else
                     XapOptimizerProject.Create(System.IO.Path.GetFullPath(args[0]), worker, true);
                 var project = XapOptimizerProject.Current;

@@ -149,7 +149,7 @@ namespace C1.Silverlight.XapOptimizer.UI
             SigningContext.SnToolPath = Settings.Default.SNLocation;
             foreach (var node in DependencyAnalysisContext.TypeDependencyNodes.Cast<DependencyNode>().Concat(DependencyAnalysisContext.XamlDependencyNodes))
             {
-                if (PinnedNodes.Any(p => p.Covers(node)))
+                if (PinnedNodes.Any(p => p != null && p.Covers(node)))
                     DependencyHelper.SetRemainOnOptimization(node);
             }
             string backupFilePath;

@@ -15,6 +15,9 @@ namespace C1.Silverlight.XapOptimizer.UI.View
         /// </summary>
         public static string MessageFromKnownException(Exception exception)
         {
+            // An ApplicationException wraps the engine's exception, as LogFileBuilder's does.
+            if (exception is ApplicationException && exception.InnerException != null)
+                return MessageFromKnownException(exception.InnerException);
             var fileException = exception as FileException;
             if (fileException != null)
             {
