@@ -297,6 +297,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 			// A new EmbeddedResource keeps the name and attributes and replaces the old one in the
 			// module.
 			this.UpdateResource(new EmbeddedResource(_resource.Name, _resource.Attributes, resourceData));
+			this._data = data;
 		}
 
 		/// <summary>

@@ -147,7 +147,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                 }
             }
 
-            foreach (XElement element in xaml.Descendants())
+            foreach (XElement element in xaml.DescendantsAndSelf())
             {
                 var type = FindType(element.Name);
                 if (type != null)
@@ -183,20 +183,19 @@ namespace C1.Silverlight.XapOptimizer.Analysis
             {
                 return null;
             }
-            // Treats any "prefix:Name" inside an attribute value as a possible type name, such as
-            // in a TargetType or x:Type value; the prefix must be declared in scope, otherwise no
-            // type is reported.
-            Match match = Regex.Match(attbVal, @"(?<prefix>[a-zA-Z0-9]+):(?<value>[a-zA-Z0-9_\-\.]+)");
-            if (match.Success)
+            // Treats each "prefix:Name" inside an attribute value as a possible type name, such as
+            // in a TargetType or x:Type value, and reports the first that names a type; a prefix
+            // that is not declared in scope names none.
+            foreach (Match match in Regex.Matches(attbVal, @"(?<prefix>[a-zA-Z0-9]+):(?<value>[a-zA-Z0-9_\-\.]+)"))
             {
                 var prefix = attribute.Parent.GetNamespaceOfPrefix(match.Groups["prefix"].Value);
-                if (prefix == null)
+                if (prefix != null)
                 {
-                    return null;
-                }
-                else
-                {
-                    return FindType(prefix + match.Groups["value"].Value);
+                    var type = FindType(prefix + match.Groups["value"].Value);
+                    if (type != null)
+                    {
+                        return type;
+                    }
                 }
             }
             return null;

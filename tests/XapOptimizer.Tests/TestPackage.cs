@@ -19,7 +19,7 @@ namespace XapOptimizer.Tests
             "<ResourceDictionary xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" " +
             "xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" xmlns:local=\"clr-namespace:Lib;assembly=Lib\">" +
             "<Style x:Key=\"UsedBrush\" TargetType=\"Border\" />" +
-            "<Style TargetType=\"local:UsedControl\"><Setter Property=\"Tag\" Value=\"{StaticResource UsedBrush}\" /></Style>" +
+            "<Style TargetType=\"{x:Type local:UsedControl}\"><Setter Property=\"Tag\" Value=\"{StaticResource UsedBrush}\" /></Style>" +
             "<Style TargetType=\"local:UnusedType\" />" +
             "<Style x:Key=\"UnusedStyle\" TargetType=\"Border\" />" +
             "</ResourceDictionary>";

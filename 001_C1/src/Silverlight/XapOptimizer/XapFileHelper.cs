@@ -253,14 +253,15 @@ namespace C1.Silverlight.XapOptimizer
             {
                 // The second argument creates a new archive, replacing any file already at
                 // outputFile.
-                var zip = new C1ZipFile(outputFile, true);
+                using (var zip = new C1ZipFile(outputFile, true))
+                {
+                    zip.CompressionLevel = CompressionLevelEnum.Highest;
 
-                zip.CompressionLevel = CompressionLevelEnum.Highest;
-
-                DirectoryInfo folder = new DirectoryInfo(Path.Combine(TemporaryStore, "XAP"));
-                // Adds the whole unpacked XAP folder, including changes made to its files since
-                // extraction.
-                zip.Entries.AddFolder(folder.FullName);
+                    DirectoryInfo folder = new DirectoryInfo(Path.Combine(TemporaryStore, "XAP"));
+                    // Adds the whole unpacked XAP folder, including changes made to its files since
+                    // extraction.
+                    zip.Entries.AddFolder(folder.FullName);
+                }
                 Thread.Sleep(1500);
                 var fileInfo = new FileInfo(outputFile);
                 return fileInfo.Length;
