@@ -47,10 +47,11 @@ namespace C1.Silverlight.XapOptimizer.UI
                 var element = GetLogElement();
                 // File.Create overwrites a report left by an earlier run; the text is written as
                 // UTF-16 (Encoding.Unicode).
-                var stream = File.Create(this.LogFilePath);
-                var sw = new StreamWriter(stream, System.Text.Encoding.Unicode);
-                sw.WriteLine(element.ToString());
-                sw.Close();
+                using (var stream = File.Create(this.LogFilePath))
+                using (var sw = new StreamWriter(stream, System.Text.Encoding.Unicode))
+                {
+                    sw.WriteLine(element.ToString());
+                }
             }
             catch (Exception e)
             {
@@ -65,8 +66,11 @@ namespace C1.Silverlight.XapOptimizer.UI
             // The resource name follows this class's namespace, so renaming the namespace or the
             // template file breaks the lookup.
             var templateStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(typeof(LogFileBuilder).Namespace + ".OptimizationDetailsTemplate.htm");
-            var sr = new StreamReader(templateStream);
-            var xdoc = XElement.Load(sr);
+            XElement xdoc;
+            using (var sr = new StreamReader(templateStream))
+            {
+                xdoc = XElement.Load(sr);
+            }
 
             // Matching by LocalName finds the element whatever namespace the template declares;
             // First throws if the template has no head.
@@ -77,7 +81,7 @@ namespace C1.Silverlight.XapOptimizer.UI
             try
             {
                 metaContentLanguege = new XElement(XName.Get("META", "http://www.w3.org/1999/xhtml"),
-                                                   new XAttribute("HTTP-EQUIV", "Content-languege"),
+                                                   new XAttribute("HTTP-EQUIV", "Content-Language"),
                                                    new XAttribute("CONTENT", Properties.Resources.LOG_LANG_META));
                 head.AddFirst(metaContentLanguege);
             }
@@ -155,8 +159,6 @@ namespace C1.Silverlight.XapOptimizer.UI
             pruningTable.First().Add(GetPruningContent().Elements());
             obfuscationTable.First().Add(GetObfuscationContent().Elements());
             signingTable.First().Add(GetSigningContent().Elements());
-
-            sr.Close();
 
             return xdoc;
         }

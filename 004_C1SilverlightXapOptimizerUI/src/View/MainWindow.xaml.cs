@@ -117,7 +117,9 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 					this.OpenProject(project.ProjectFile);
 			}
 
-			ContentPlaceholder.Child = this.tabsControl;
+			// A reopening that failed has closed the project and left the start page.
+			if (XapOptimizerProject.Current != null)
+				ContentPlaceholder.Child = this.tabsControl;
 		}
 
 		/// <summary>
@@ -182,8 +184,8 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 			try
 			{
 				// The surrounding try only covers the synchronous setup. Failures from the
-				// background load arrive in this handler on the UI thread and are rethrown from
-				// here.
+				// background load arrive in this handler on the UI thread, outside any caller's try
+				// block, so known errors are handled here directly.
 				worker.RunWorkerCompleted += (sender, args) =>
 				{
 					// The output path is applied after loading because XapOptimizerProject.Create
@@ -198,7 +200,8 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 					{
 						if (XapOptimizerProject.Current != null)
 							XapOptimizerProject.Current.Close();
-						throw new ApplicationException(Properties.Resources.EXCEPTION_CREATE_PROJECT, args.Error);
+						InvokeHandleKnownExceptions(() => { throw new ApplicationException(Properties.Resources.EXCEPTION_CREATE_PROJECT, args.Error); });
+						return;
 					}
 
 					ContentPlaceholder.Child = this.tabsControl;
@@ -256,7 +259,10 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 					{
 						if (XapOptimizerProject.Current != null)
 							XapOptimizerProject.Current.Close();
-						throw new ApplicationException(Properties.Resources.EXCEPTION_OPEN_PROJECT, args.Error);
+						// This handler runs outside any caller's try block, so known errors are
+						// handled here directly.
+						InvokeHandleKnownExceptions(() => { throw new ApplicationException(Properties.Resources.EXCEPTION_OPEN_PROJECT, args.Error); });
+						return;
 					}
 
 					ContentPlaceholder.Child = this.tabsControl;
@@ -348,8 +354,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 			}
 			catch (Exception exc)
 			{
-				if (XapOptimizerProject.Current != null)
-					XapOptimizerProject.Current.Close();
+				// The project stays open, so its unsaved changes are kept.
 				this.LoadingProgress.Value = 100.0;
 				this.IsLoading = false;
 				throw new ApplicationException(Properties.Resources.EXCEPTION_SAVE_PROJECT, exc);
@@ -371,8 +376,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 			}
 			catch (Exception exc)
 			{
-				if (XapOptimizerProject.Current != null)
-					XapOptimizerProject.Current.Close();
+				// The project stays open, so its unsaved changes are kept.
 				this.LoadingProgress.Value = 100.0;
 				this.IsLoading = false;
 				throw new ApplicationException(Properties.Resources.EXCEPTION_SAVE_PROJECT, exc);
@@ -384,7 +388,8 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 		#region Close Project
 
 		/// <summary>
-		/// Returns false only when the user picks Cancel on the save prompt. Callers rely on this:
+		/// Returns false only when the user picks Cancel on the save prompt, or Yes and then cancels
+		/// the save dialog. Callers rely on this:
 		/// window closing is cancelled and GoBack stops.
 		/// </summary>
 		Boolean CloseProject()
@@ -400,6 +405,9 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 				{
 					case MessageBoxResult.Yes:
 						SaveProject();
+						// Cancelling the save dialog leaves the changes unsaved, as Cancel does.
+						if (XapOptimizerProject.Current.IsSavePending)
+							return false;
 						break;
 					case MessageBoxResult.Cancel:
 						return false; // Cancel

@@ -214,8 +214,11 @@ namespace C1.Silverlight.XapOptimizer.UI.ViewModel
           XapOptimizerProject.Current.PinnedNodes.Remove(pinnedNode);
 
         // Adds or removes this node as a pinner on itself and on everything reachable through
-        // dependants and children. Each call starts with a new visited set.
-        Crawl(this, this, IsPinned, new HashSet<DependencyNodeViewModel>());
+        // dependants and children. Each call starts with a new visited set. The application node
+        // and the xap root hold their pins for good, so their own pin is not crawled: unpinning
+        // them would take those permanent pins away.
+        if (DependencyNodeViewModelType != DependencyNodeViewModelType.Application && DependencyNodeViewModelType != DependencyNodeViewModelType.Xap)
+          Crawl(this, this, IsPinned, new HashSet<DependencyNodeViewModel>());
 
         if (PropertyChanged != null)
           PropertyChanged(this, new PropertyChangedEventArgs("IsPinned"));

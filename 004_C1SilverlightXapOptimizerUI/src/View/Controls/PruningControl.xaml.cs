@@ -62,6 +62,11 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
 
         public void Initialize()
         {
+            // The history holds items of the tree that is about to be replaced.
+            this.selectedTreeViewItems.Clear();
+            this.addToSelected = true;
+            this.previousButton.IsEnabled = false;
+            this.nextButton.IsEnabled = false;
             this.ResetFilterControls();
             this.CreateViewModel();
         }
@@ -676,6 +681,13 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
                     if (!this.filterCheckNonOpt.IsChecked.Value && !node.IsOptimizable)
                     {
                         return false;
+                    }
+
+                    // A non-optimizable assembly has no children to pass, so the check box alone
+                    // shows it.
+                    if (!node.IsOptimizable)
+                    {
+                        return true;
                     }
 
                     if (this.filterCheckPinned.IsChecked.Value && node.IsPinned)

@@ -42,12 +42,14 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
     public SigningControl()
     {
       InitializeComponent();
-      // Any setting change resets the list to the three commands and drops the key paths. Clear
-      // runs first, so running this once per instance still leaves exactly three entries.
+      // Any setting change resets the three commands and keeps the key paths after them. Clear
+      // runs first, so running this once per instance still leaves exactly three commands.
       Settings.Default.SettingChanging += (s, e) =>
         {
+          var keyPaths = SnkItems.Skip(3).ToList();
           SnkItems.Clear();
           AddStandardSnkItems();
+          SnkItems.AddRange(keyPaths);
         };
     }
 
@@ -113,12 +115,12 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
     }
 
     /// <summary>
-    /// Null, empty and already-present paths are skipped, ignoring case. For example,
-    /// "C:\Keys\A.snk" is not added again when "c:\keys\a.snk" is already listed.
+    /// Null, empty and already-present paths are skipped. A path that differs from a listed one
+    /// only in case is added, so the combo box can select it as it was given.
     /// </summary>
     private static void AddSnkItem(string newItem)
     {
-      if (!String.IsNullOrEmpty(newItem) && !SnkItems.Contains(newItem, StringComparer.InvariantCultureIgnoreCase))
+      if (!String.IsNullOrEmpty(newItem) && !SnkItems.Contains(newItem))
       {
         SnkItems.Add(newItem);
       }
@@ -267,10 +269,10 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
         sourceComboBox.SelectedItem = null;
       }
 
-      // Relies on the edited row being the grid's selected row.
+      // The edited row is the combo box's own, whichever row the grid has selected.
       if (changed)
       {
-        (SigningGrid.SelectedItem as SigningDetails).EnableSigning = true;
+        (((ComboBox)sender).DataContext as SigningDetails).EnableSigning = true;
       }
     }
   }
