@@ -200,6 +200,8 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 					{
 						if (XapOptimizerProject.Current != null)
 							XapOptimizerProject.Current.Close();
+						// The project is closed, so the start page is shown, as after a failed reopening.
+						ContentPlaceholder.Child = this.startControl;
 						InvokeHandleKnownExceptions(() => { throw new ApplicationException(Properties.Resources.EXCEPTION_CREATE_PROJECT, args.Error); });
 						return;
 					}
@@ -259,6 +261,8 @@ namespace C1.Silverlight.XapOptimizer.UI.View
 					{
 						if (XapOptimizerProject.Current != null)
 							XapOptimizerProject.Current.Close();
+						// The project is closed, so the start page is shown, as after a failed reopening.
+						ContentPlaceholder.Child = this.startControl;
 						// This handler runs outside any caller's try block, so known errors are
 						// handled here directly.
 						InvokeHandleKnownExceptions(() => { throw new ApplicationException(Properties.Resources.EXCEPTION_OPEN_PROJECT, args.Error); });
