@@ -109,7 +109,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 			// Nested types are folded into their outermost declaring type, so one node stands for
 			// a type and everything nested in it.
 			while (type.IsNested)
-				type = type.DeclaringType as TypeDefinition;
+				type = type.DeclaringType;
 
 			// Calling Create twice for the same type, or for two types nested in the same outer
 			// type, keeps the first node.
@@ -131,10 +131,10 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 			while (type.IsNested)
 				type = type.DeclaringType;
 
-			TypeDependencyNode val;
-			if (_typeDependencyNodes.TryGetValue(type, out val))
+			TypeDependencyNode node;
+			if (_typeDependencyNodes.TryGetValue(type, out node))
 			{
-				return val;
+				return node;
 			}
 			// Returns null when no node was created for the type, so callers must check before
 			// linking.

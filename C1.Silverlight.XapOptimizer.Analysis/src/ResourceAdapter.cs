@@ -29,7 +29,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 		public static List<ResourceAdapter> CreateResourceAdapterCollection(AssemblyDefinition assembly)
 		{
 			var resources = assembly.MainModule.Resources;
-			var ret = new List<ResourceAdapter>();
+			var adapters = new List<ResourceAdapter>();
 			foreach (var resource in resources)
 			{
 				var embeddedResource = resource as EmbeddedResource;
@@ -44,20 +44,20 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 					// Every adapter gets the shared list, so a later rewrite can redirect all
 					// siblings that point at the same EmbeddedResource.
 					var resourceReader = new ResourceReader(stream);
-					var ite = resourceReader.GetEnumerator();
-					while (ite.MoveNext())
+					var entries = resourceReader.GetEnumerator();
+					while (entries.MoveNext())
 					{
 						// Make ResourceAdapter corresponding to embedded data
-						ret.Add(new ResourceAdapter(ret, resources, embeddedResource, ite.Key.ToString(), ite.Value));
+						adapters.Add(new ResourceAdapter(adapters, resources, embeddedResource, entries.Key.ToString(), entries.Value));
 					}
 				}
 				else
 				{
 					// embeddedResource is not multidata resource
-					ret.Add(new ResourceAdapter(ret, resources, embeddedResource));
+					adapters.Add(new ResourceAdapter(adapters, resources, embeddedResource));
 				}
 			}
-			return ret;
+			return adapters;
 		}
 
 		/// <summary>
@@ -192,7 +192,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 			this._resourceCollection.Remove(this._resource);
 			// All adapters built from the same keyed resource point at the old object; without
 			// this they would go on reading and rewriting the removed one.
-			this._owner.Where(ra => ra._resource == this._resource).ToList().ForEach((rra) => rra._resource = newResource);
+			this._owner.Where(adapter => adapter._resource == this._resource).ToList().ForEach(adapter => adapter._resource = newResource);
 			// A null newResource only removes the resource, which is how Remove deletes a whole
 			// embedded resource.
 			if (newResource != null)
@@ -223,20 +223,20 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 				var resourceWriter = new ResourceWriter(stream);
 				var resourceStream = _resource.GetResourceStream();
 				var resourceReader = new ResourceReader(resourceStream);
-				var ite = resourceReader.GetEnumerator();
-				while (ite.MoveNext())
+				var entries = resourceReader.GetEnumerator();
+				while (entries.MoveNext())
 				{
-					if (ite.Key.ToString() == this.Name)
+					if (entries.Key.ToString() == this.Name)
 					{
 						// IsXaml reflects how the current data was loaded, so data must then be an
 						// XElement or the cast throws.
 						if (this.IsXaml)
 						{
 							// Updating multidata resource by XAML
-							var ele = (XElement)data;
+							var xaml = (XElement)data;
 							var newStream = new MemoryStream();
 							var textWriter = new XmlTextWriter(newStream, null);
-							ele.Save(textWriter);
+							xaml.Save(textWriter);
 							textWriter.Flush();
 							newStream.Seek(0, SeekOrigin.Begin);
 							resourceWriter.AddResource(this.Name, newStream);
@@ -249,20 +249,19 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 					else
 					{
 						// When value is stream data, copy it to a MemoryStream
-						if (ite.Value is Stream)
+						if (entries.Value is Stream)
 						{
 							// Stream values are copied into fresh MemoryStreams so the writer
 							// holds its own copy once the reader's stream is gone.
-							var memStream = (Stream)ite.Value;
-							memStream.Seek(0, SeekOrigin.Begin);
-							var buffer = new byte[memStream.Length];
-							memStream.Read(buffer, 0, (int)memStream.Length);
-							var newMemStream = new MemoryStream(buffer);
-							resourceWriter.AddResource(ite.Key.ToString(), newMemStream);
+							var valueStream = (Stream)entries.Value;
+							valueStream.Seek(0, SeekOrigin.Begin);
+							var buffer = new byte[valueStream.Length];
+							valueStream.Read(buffer, 0, (int)valueStream.Length);
+							resourceWriter.AddResource(entries.Key.ToString(), new MemoryStream(buffer));
 						}
 						else
 						{
-							resourceWriter.AddResource(ite.Key.ToString(), ite.Value);
+							resourceWriter.AddResource(entries.Key.ToString(), entries.Value);
 						}
 					}
 				}
@@ -278,10 +277,10 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 				// Not a multidata resource
 				if (this.IsXaml)
 				{
-					var ele = (XElement)data;
+					var xaml = (XElement)data;
 					var newStream = new MemoryStream();
 					var textWriter = new XmlTextWriter(newStream, null);
-					ele.Save(textWriter);
+					xaml.Save(textWriter);
 					textWriter.Flush();
 					newStream.Seek(0, SeekOrigin.Begin);
 					resourceData = new byte[newStream.Length];
@@ -313,17 +312,17 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 				var resourceReader = new ResourceReader(resourceStream);
 				// Entries are copied as raw type name and bytes, so values are not deserialized
 				// and their types need not be loadable.
-				foreach (System.Collections.DictionaryEntry d in resourceReader)
+				foreach (System.Collections.DictionaryEntry entry in resourceReader)
 				{
-					var key = (string)d.Key;
+					var key = (string)entry.Key;
 					if (key == this.Name)
 					{
 						continue;
 					}
-					string typ;
-					byte[] val;
-					resourceReader.GetResourceData(key, out typ, out val);
-					resourceWriter.AddResourceData(key, typ, val);
+					string typeName;
+					byte[] data;
+					resourceReader.GetResourceData(key, out typeName, out data);
+					resourceWriter.AddResourceData(key, typeName, data);
 				}
 				resourceWriter.Generate();
 				stream.Seek(0, SeekOrigin.Begin);

@@ -58,26 +58,26 @@ namespace C1.Silverlight.XapOptimizer.Analysis
             progress.ReportProgress(0);
             // Progress is split into two halves: the first half covers yielding the module's type
             // references and the second half covers scanning for reflection sources.
-            var progress1 = new ProgressHelper(50);
-            progress1.ProgressChanged += (sender, args) =>
+            var referencesProgress = new ProgressHelper(50);
+            referencesProgress.ProgressChanged += (sender, args) =>
             {
                 progress.ReportProgress(args.ProgressPercentage);
             };
 
             var refTypes = Assembly.MainModule.GetTypeReferences();
             var count = refTypes.Count();
-            var icurr = 0;
+            var yielded = 0;
             foreach (var refType in refTypes)
             {
                 // Because this is an iterator, reflection sources are collected only after the
                 // caller has enumerated every type reference; stopping early leaves
                 // reflectionSources incomplete.
                 yield return refType;
-                progress1.ReportProgress(100 * ++icurr / count);
+                referencesProgress.ReportProgress(100 * ++yielded / count);
             }
 
-            var progress2 = new ProgressHelper(50);
-            progress2.ProgressChanged += (sender, args) =>
+            var reflectionProgress = new ProgressHelper(50);
+            reflectionProgress.ProgressChanged += (sender, args) =>
             {
                 progress.ReportProgress(50 + args.ProgressPercentage);
             };
@@ -88,11 +88,11 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                 // Nested types are skipped here because GetReflectionSources is called per
                 // top-level type, and types without a namespace or owning assembly are ignored,
                 // matching the filter in AnalyzeDependencies.
-                if ((!IsNestedType(type) && type.Module.Assembly != null
-                    && !string.IsNullOrEmpty(type.Namespace)))
+                if (!IsNestedType(type) && type.Module.Assembly != null
+                    && !string.IsNullOrEmpty(type.Namespace))
                 {
                     GetReflectionSources(type, reflectionSources);
-                    progress2.ReportProgress((100 * (i + 1)) / Assembly.MainModule.Types.Count);
+                    reflectionProgress.ReportProgress(100 * (i + 1) / Assembly.MainModule.Types.Count);
                 }
             }
             progress.ReportProgress(100);
@@ -134,42 +134,41 @@ namespace C1.Silverlight.XapOptimizer.Analysis
             // Only top-level types with a namespace in a module that belongs to an assembly get
             // their own node; nested types are folded into their declaring type's node by the
             // recursive walk.
-            var topLevelTypes = (from i in Enumerable.Range(0, Assembly.MainModule.Types.Count)
-                                 select new { i, t = Assembly.MainModule.Types[i]} into i
-                                 where !IsNestedType(i.t)
-                                 && i.t.Module.Assembly != null
-                                 && !string.IsNullOrEmpty(i.t.Namespace)
-                                 select i.t).ToList();
-            var progress = new ProgressHelper(25);
-            progress.ProgressChanged += (sender, args) =>
+            var topLevelTypes = (from t in Assembly.MainModule.Types
+                                 where !IsNestedType(t)
+                                 && t.Module.Assembly != null
+                                 && !string.IsNullOrEmpty(t.Namespace)
+                                 select t).ToList();
+            var createProgress = new ProgressHelper(25);
+            createProgress.ProgressChanged += (sender, args) =>
             {
                 this.progress.ReportProgress(args.ProgressPercentage);
             };
-            var i1 = 1;
+            var created = 1;
             // Every node is created before any link is made, so that context.Get finds the node of
             // a type declared later in the module.
             foreach (var item in topLevelTypes)
             {
                 context.Create(item);
-                progress.ReportProgress(100 * i1++ / topLevelTypes.Count);
+                createProgress.ReportProgress(100 * created++ / topLevelTypes.Count);
             }
-            var progress1 = new ProgressHelper(75);
-            progress1.ProgressChanged += (sender, args) =>
+            var linkProgress = new ProgressHelper(75);
+            linkProgress.ProgressChanged += (sender, args) =>
             {
                 this.progress.ReportProgress(25 + args.ProgressPercentage);
             };
-            var i2 = 1;
+            var linked = 1;
             foreach (var item in topLevelTypes)
             {
-                var refTypesNode = context.Get(item);
+                var typeNode = context.Get(item);
                 var refTypes = new List<TypeReference>();
                 GetReferencedTypes(item, refTypes, context);
                 
                 foreach (var refType in refTypes)
                 {
-                    LinkTypeWithGenericArguments(context, refTypesNode, refType);
+                    LinkTypeWithGenericArguments(context, typeNode, refType);
                 }
-                progress1.ReportProgress(100 * i2++ / topLevelTypes.Count);
+                linkProgress.ReportProgress(100 * linked++ / topLevelTypes.Count);
             }
             this.progress.ReportProgress(100);
         }
@@ -182,12 +181,12 @@ namespace C1.Silverlight.XapOptimizer.Analysis
         private static void LinkTypeWithGenericArguments(DependencyAnalysisContext context, TypeDependencyNode dependencyNode, TypeReference refType)
         {
             DependencyNode.Link(dependencyNode, context.Get(refType));
-            var git = refType as GenericInstanceType;
-            if (git != null)
+            var genericInstance = refType as GenericInstanceType;
+            if (genericInstance != null)
             {
-                for (int i = 0; i < git.GenericArguments.Count; i++)
+                for (int i = 0; i < genericInstance.GenericArguments.Count; i++)
                 {
-                    TypeReference genericArgument = git.GenericArguments[i];
+                    TypeReference genericArgument = genericInstance.GenericArguments[i];
                     LinkTypeWithGenericArguments(context, dependencyNode, genericArgument);
                 }
             }
@@ -200,30 +199,28 @@ namespace C1.Silverlight.XapOptimizer.Analysis
         /// <param name="refTypes">A result list that recursivly gets filled up with references.</param>
         private static void GetReferencedTypes(TypeDefinition type, ICollection<TypeReference> refTypes, DependencyAnalysisContext context)
         {
-            Action<TypeReference> addToRefTypes = (TypeReference reference) => refTypes.Add(reference);
-
-            addToRefTypes(type);
+            refTypes.Add(type);
 
             //events
             for (int i = 0; i < type.Events.Count; i++)
             {
                 var eventType = type.Events[i].EventType;
                 refTypes.Add(eventType);
-                 TypeDefinition ed;
-                 try
-                 {
-                     ed = eventType.Resolve();
-                 }
-                 catch
-                 {
-                     ed = null; // eventType in references
-                 }
-
-                if (ed != null)
+                TypeDefinition eventTypeDefinition;
+                try
                 {
-                    for (int j = 0; j < ed.CustomAttributes.Count; j++)
+                    eventTypeDefinition = eventType.Resolve();
+                }
+                catch
+                {
+                    eventTypeDefinition = null; // eventType in references
+                }
+
+                if (eventTypeDefinition != null)
+                {
+                    for (int j = 0; j < eventTypeDefinition.CustomAttributes.Count; j++)
                     {
-                        var ca = ed.CustomAttributes[j];
+                        var ca = eventTypeDefinition.CustomAttributes[j];
                         refTypes.Add(ca.Constructor.DeclaringType);
                     }
                 }
@@ -238,7 +235,6 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                     var ca = field.CustomAttributes[j];
                     refTypes.Add(ca.Constructor.DeclaringType);
                 }
-                addToRefTypes(field.FieldType);
             }
             //properties
             for (int i = 0; i < type.Properties.Count; i++)
@@ -250,12 +246,11 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                     var ca = property.CustomAttributes[j];
                     refTypes.Add(ca.Constructor.DeclaringType);
                 }
-                addToRefTypes(property.PropertyType);
 
-                var ctypeRef = GetTypeConverterType(property.PropertyType, context);
-                if (ctypeRef != null)
+                var converterType = GetTypeConverterType(property.PropertyType, context);
+                if (converterType != null)
                 {
-                    refTypes.Add(ctypeRef);
+                    refTypes.Add(converterType);
                 }
             }
             //methods
@@ -269,19 +264,16 @@ namespace C1.Silverlight.XapOptimizer.Analysis
             {
                 var ca = type.CustomAttributes[i];
                 refTypes.Add(ca.Constructor.DeclaringType);
-                addToRefTypes(ca.Constructor.DeclaringType);
             }
             //interfaces
             for (int i = 0; i < type.Interfaces.Count; i++)
             {
-                var itrf = type.Interfaces[i];
-                refTypes.Add(itrf);
-                addToRefTypes(itrf);
+                var interfaceType = type.Interfaces[i];
+                refTypes.Add(interfaceType);
             }
             if (type.BaseType != null)
             {
                 refTypes.Add(type.BaseType);
-                addToRefTypes(type.BaseType);
             }
             // Reflection sources are gathered during the same walk, so methods that create
             // instances at runtime can be treated specially by the context.
@@ -290,8 +282,8 @@ namespace C1.Silverlight.XapOptimizer.Analysis
             // node.
             for(int i = 0; i < type.NestedTypes.Count; i++)
             {
-                var nt = type.NestedTypes[i];
-                GetReferencedTypes(nt, refTypes, context);
+                var nestedType = type.NestedTypes[i];
+                GetReferencedTypes(nestedType, refTypes, context);
             }
         }
 
@@ -326,7 +318,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 
                     if (instruction.Operand is MemberReference)
                     {
-                        var memberReference = ((MemberReference)instruction.Operand);
+                        var memberReference = (MemberReference)instruction.Operand;
                         
                         // References to members of the method's own type add nothing new, since
                         // that type is already in the list.
@@ -337,12 +329,12 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 
                         // Type arguments of generic method calls are not visible through
                         // DeclaringType, so they are added separately.
-                        if (memberReference is GenericInstanceMethod)
+                        var genericMethod = memberReference as GenericInstanceMethod;
+                        if (genericMethod != null)
                         {
-                            var memberReferenceGenMethod = memberReference as GenericInstanceMethod;
-                            foreach (var refGenArgType in memberReferenceGenMethod.GenericArguments)
+                            foreach (var genericArgument in genericMethod.GenericArguments)
                             {
-                                refTypes.Add(refGenArgType);
+                                refTypes.Add(genericArgument);
                             }
                         }
                     }
@@ -424,34 +416,34 @@ namespace C1.Silverlight.XapOptimizer.Analysis
         /// </summary>
         private static TypeReference GetTypeConverterType(TypeReference propertyType, DependencyAnalysisContext context)
         {
-            TypeDefinition propTypeDef;
+            TypeDefinition propertyTypeDefinition;
             try
             {
-                propTypeDef = propertyType.Resolve();
+                propertyTypeDefinition = propertyType.Resolve();
             }
             catch
             {
                 return null;
             }
-            if (propTypeDef == null)
+            if (propertyTypeDefinition == null)
             {
                 return null;
             }
-            var caTypeConverter = propTypeDef.CustomAttributes.FirstOrDefault(at => at.Constructor.DeclaringType.FullName == "System.ComponentModel.TypeConverterAttribute");
-            if (caTypeConverter != null)
+            var typeConverterAttribute = propertyTypeDefinition.CustomAttributes.FirstOrDefault(at => at.Constructor.DeclaringType.FullName == "System.ComponentModel.TypeConverterAttribute");
+            if (typeConverterAttribute != null)
             {
                 // The first constructor argument is either a Type, which Cecil exposes as a
                 // TypeReference, or a type name given as a string. Any other value yields no
                 // converter.
-                var cArg = caTypeConverter.ConstructorArguments[0].Value;
-                if (cArg is TypeReference)
+                var argument = typeConverterAttribute.ConstructorArguments[0].Value;
+                if (argument is TypeReference)
                 {
-                    return (TypeReference)cArg;
+                    return (TypeReference)argument;
                 }
-                else if (cArg is string)
+                else if (argument is string)
                 {
-                    string convTypeName = (string)cArg;
-                    var converterType = propTypeDef.Module.GetType(convTypeName);
+                    string converterTypeName = (string)argument;
+                    var converterType = propertyTypeDefinition.Module.GetType(converterTypeName);
                     if (converterType != null)
                     {
                         return converterType;
@@ -459,29 +451,28 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                     // The attribute string may name the converter relative to the property type's
                     // namespace, so the name is retried with that namespace in front. For example,
                     // "FooConverter" on a type in "A.B" is looked up as "A.B.FooConverter".
-                    string convTypeNameAlt = propTypeDef.Namespace + "." + convTypeName;
-                    converterType = propTypeDef.Module.GetType(convTypeNameAlt);
+                    string qualifiedConverterTypeName = propertyTypeDefinition.Namespace + "." + converterTypeName;
+                    converterType = propertyTypeDefinition.Module.GetType(qualifiedConverterTypeName);
                     if (converterType != null)
                     {
                         return converterType;
                     }
-                    var optimizableAssemblies = context.OptimizableAssemblies;
                     // Only modules of the optimizable assemblies are searched, and the property
                     // type's own module is left out because it was already tried above.
-                    var allModules = optimizableAssemblies
+                    var allModules = context.OptimizableAssemblies
                         .SelectMany(asm => asm.Modules
-                        .Where(m => m != propTypeDef.Module));
+                        .Where(m => m != propertyTypeDefinition.Module));
                     // The lookup runs for its side effect: the lambda assigns converterType as it
                     // goes, so when FirstOrDefault stops at the first module that knows the name,
                     // converterType already holds that type. The query over allModules is lazy, so
                     // this line and the search with the namespace-qualified name each enumerate
                     // the assemblies again.
-                    allModules.FirstOrDefault(m => ((converterType = m.GetType(convTypeName)) != null));
+                    allModules.FirstOrDefault(m => (converterType = m.GetType(converterTypeName)) != null);
                     if (converterType != null)
                     {
                         return converterType;
                     }
-                    allModules.FirstOrDefault(m => ((converterType = m.GetType(convTypeNameAlt)) != null));
+                    allModules.FirstOrDefault(m => (converterType = m.GetType(qualifiedConverterTypeName)) != null);
                     if (converterType != null)
                     {
                         return converterType;

@@ -18,7 +18,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
         private ProgressHelper progress;
         private IEnumerable<AssemblyDefinition> assemblies;
 
-        private Dictionary<string, List<Item>> UriNamespacesDictionary = new Dictionary<string, List<Item>>();
+        private Dictionary<string, List<Item>> uriNamespaces = new Dictionary<string, List<Item>>();
 
         public struct Item
         {
@@ -45,23 +45,22 @@ namespace C1.Silverlight.XapOptimizer.Analysis
             #region fill uriNamespaces from assemblies
             // Builds the URI-to-namespace map once per analyzer from XmlnsDefinitionAttribute,
             // whose first argument is the XML namespace URI and second the CLR namespace.
-            foreach (var mAssembly in assemblies)
+            foreach (var definingAssembly in assemblies)
             {
-                for (int i = 0; i < mAssembly.CustomAttributes.Count; i++)
+                for (int i = 0; i < definingAssembly.CustomAttributes.Count; i++)
                 {
-                    var ca = mAssembly.CustomAttributes[i];
+                    var ca = definingAssembly.CustomAttributes[i];
                     if (ca.Constructor.DeclaringType.FullName == "System.Windows.Markup.XmlnsDefinitionAttribute")
                     {
-                        var cArgUri = ca.ConstructorArguments[0];
-                        var uri = (string)cArgUri.Value;
+                        var uri = (string)ca.ConstructorArguments[0].Value;
                         Item item;
                         item.ClrNamespace = (string)ca.ConstructorArguments[1].Value;
-                        item.Assembly = mAssembly;
+                        item.Assembly = definingAssembly;
                         List<Item> items;
-                        if (!UriNamespacesDictionary.TryGetValue(uri, out items))
+                        if (!uriNamespaces.TryGetValue(uri, out items))
                         {
                             items = new List<Item>();
-                            UriNamespacesDictionary[uri] = items;
+                            uriNamespaces[uri] = items;
                         }
                         items.Add(item);
                     }
@@ -87,22 +86,20 @@ namespace C1.Silverlight.XapOptimizer.Analysis
             if (match.Success)
             {
                 AssemblyDefinition asm;
+                var assemblyName = match.Groups["assembly"];
+                if (assemblyName.Success)
                 {
-                    var assemblyName = match.Groups["assembly"];
-                    if (assemblyName.Success)
+                    // An assembly named in the mapping but not among the given assemblies
+                    // yields null instead of a search elsewhere.
+                    asm = assemblies.Where(x => x.Name.Name == assemblyName.Value).FirstOrDefault();
+                    if (asm == null)
                     {
-                        // An assembly named in the mapping but not among the given assemblies
-                        // yields null instead of a search elsewhere.
-                        asm = assemblies.Where(x => x.Name.Name == assemblyName.Value).FirstOrDefault();
-                        if (asm == null)
-                        {
-                            return null;
-                        }
+                        return null;
                     }
-                    else
-                    {
-                        asm = this.assembly;
-                    }
+                }
+                else
+                {
+                    asm = this.assembly;
                 }
                 return asm.MainModule.GetType(match.Groups["namespace"].Value + "." + name.LocalName);
             }
@@ -112,11 +109,11 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                 // Namespaces that are not clr-namespace mappings are resolved through
                 // XmlnsDefinitionAttribute entries; one URI may map to several CLR namespaces
                 // across assemblies, and the first that defines the type wins.
-                if (UriNamespacesDictionary.TryGetValue(name.NamespaceName, out items))
+                if (uriNamespaces.TryGetValue(name.NamespaceName, out items))
                 {
-                    foreach (var mItem in items)
+                    foreach (var item in items)
                     {
-                        var type = mItem.Assembly.MainModule.GetType(mItem.ClrNamespace + "." + name.LocalName);
+                        var type = item.Assembly.MainModule.GetType(item.ClrNamespace + "." + name.LocalName);
                         if (type != null)
                         {
                             return type;
@@ -155,14 +152,14 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                     yield return type;
                 }
 
-                foreach (var attb in element.Attributes())
+                foreach (var attribute in element.Attributes())
                 {
-                    var attbType = GetReferencedTypeIdentifierFromAttribute(attb);
-                    if (attbType != null)
+                    var attributeType = GetReferencedTypeIdentifierFromAttribute(attribute);
+                    if (attributeType != null)
                     {
-                        yield return attbType;
+                        yield return attributeType;
                     }
-                    var attachedType = GetReferencedAttachedPropertyType(attb);
+                    var attachedType = GetReferencedAttachedPropertyType(attribute);
                     if (attachedType != null)
                     {
                         yield return attachedType;
@@ -178,15 +175,15 @@ namespace C1.Silverlight.XapOptimizer.Analysis
         /// <returns><c>Null</c> if the type reference couldn't be recognized.</returns>
         public TypeDefinition GetReferencedTypeIdentifierFromAttribute(XAttribute attribute)
         {
-            string attbVal = attribute.Value;
-            if (string.IsNullOrEmpty(attbVal))
+            string value = attribute.Value;
+            if (string.IsNullOrEmpty(value))
             {
                 return null;
             }
             // Treats each "prefix:Name" inside an attribute value as a possible type name, such as
             // in a TargetType or x:Type value, and reports the first that names a type; a prefix
             // that is not declared in scope names none.
-            foreach (Match match in Regex.Matches(attbVal, @"(?<prefix>[a-zA-Z0-9]+):(?<value>[a-zA-Z0-9_\-\.]+)"))
+            foreach (Match match in Regex.Matches(value, @"(?<prefix>[a-zA-Z0-9]+):(?<value>[a-zA-Z0-9_\-\.]+)"))
             {
                 var prefix = attribute.Parent.GetNamespaceOfPrefix(match.Groups["prefix"].Value);
                 if (prefix != null)
@@ -210,14 +207,14 @@ namespace C1.Silverlight.XapOptimizer.Analysis
             }
             // An attribute named "Owner.Property" is an attached property, and the part before the
             // first dot is the owning type. A dot at position 0 or no dot yields null.
-            string attRuns = attribute.Name.LocalName;
-            int i = attRuns.IndexOf('.');
-            if (i < 1)
+            string attributeName = attribute.Name.LocalName;
+            int dot = attributeName.IndexOf('.');
+            if (dot < 1)
             {
                 return null;
             }
-            string attRTypeName = attRuns.Substring(0, i);
-            return FindType(attribute.Name.Namespace + attRTypeName);
+            string ownerTypeName = attributeName.Substring(0, dot);
+            return FindType(attribute.Name.Namespace + ownerTypeName);
         }
 
         public TypeDefinition GetSetterReferencedAttachedPropertyType(XAttribute attribute)
@@ -270,14 +267,14 @@ namespace C1.Silverlight.XapOptimizer.Analysis
         /// </summary>
         public TypeDefinition GetReferencedAttachedPropertyType(XElement element)
         {
-            string elRuns = element.Name.LocalName;
-            int i = elRuns.IndexOf('.');
-            if (i < 1)
+            string elementName = element.Name.LocalName;
+            int dot = elementName.IndexOf('.');
+            if (dot < 1)
             {
                 return null;
             }
-            string elRTypeName = elRuns.Substring(0, i);
-            return FindType(element.Name.Namespace + elRTypeName);
+            string ownerTypeName = elementName.Substring(0, dot);
+            return FindType(element.Name.Namespace + ownerTypeName);
         }
 
         /// <summary>
@@ -334,28 +331,27 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                 }
                 // Everything inside the node, the node's own element included, contributes
                 // dependencies to that one node.
-                foreach (var element1 in element.DescendantsAndSelf())
+                foreach (var descendant in element.DescendantsAndSelf())
                 {
-                    var type = FindType(element1.Name);
+                    var type = FindType(descendant.Name);
                     if (type != null)
                     {
                         DependencyNode.Link(node, context.Get(type));
                     }
-                    foreach (var attb in element1.Attributes())
+                    foreach (var attribute in descendant.Attributes())
                     {
                         // Each StaticResource key used in an attribute links to every node
                         // registered under that key, as a key can appear in several resources.
-                        var matches = Regex.Matches(attb.Value, @"{\s*StaticResource\s+([^}\s]*)");
+                        var matches = Regex.Matches(attribute.Value, @"{\s*StaticResource\s+([^}\s]*)");
                         foreach (Match m in matches)
                         {
-                            var tgts = context.GetByKey(m.Groups[1].Value);
-                            foreach (var tgt in tgts)
+                            foreach (var target in context.GetByKey(m.Groups[1].Value))
                             {
-                                DependencyNode.Link(node, tgt);
+                                DependencyNode.Link(node, target);
                             }
                         }
                     }
-                    AnalyzeAttachedPropertiesDependencies(context, node, element1);
+                    AnalyzeAttachedPropertiesDependencies(context, node, descendant);
                 }
                 progress.ReportProgress(100 * counter++ / xaml.Elements().Count());
             }
@@ -364,8 +360,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
 
         private void AnalyzeAttachedPropertiesDependencies(DependencyAnalysisContext context, DependencyNode currentNode, XElement currentElement)
         {
-            var atts = currentElement.Attributes();
-            foreach (var attribute in atts)
+            foreach (var attribute in currentElement.Attributes())
             {
                 var attachedPropType = GetReferencedAttachedPropertyType(attribute);
                 if (attachedPropType != null)
@@ -374,8 +369,7 @@ namespace C1.Silverlight.XapOptimizer.Analysis
                 }
             }
 
-            var elements = currentElement.Elements();
-            foreach (var element in elements)
+            foreach (var element in currentElement.Elements())
             {
                 var attachedPropType = GetReferencedAttachedPropertyType(element);
                 if (attachedPropType != null)
