@@ -263,8 +263,7 @@ namespace C1.Silverlight.XapOptimizer
                     zip.Entries.AddFolder(folder.FullName);
                 }
                 Thread.Sleep(1500);
-                var fileInfo = new FileInfo(outputFile);
-                return fileInfo.Length;
+                return new FileInfo(outputFile).Length;
             }
             catch (Exception ex)
             {

@@ -38,10 +38,10 @@ namespace C1.Silverlight.XapOptimizer.Configuration
     /// <returns>Key of the specified element.</returns>
     protected override object GetElementKey(ConfigurationElement element)
     {
-      var res = (ResourceConfigurationElement)element;
+      var resource = (ResourceConfigurationElement)element;
       // Elements are keyed by Name alone, so two resource entries that share a name count as one
       // entry.
-      return res.Name;
+      return resource.Name;
     }
 
     #endregion

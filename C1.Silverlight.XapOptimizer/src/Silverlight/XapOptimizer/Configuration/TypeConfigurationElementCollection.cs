@@ -36,10 +36,10 @@ namespace C1.Silverlight.XapOptimizer.Configuration
     /// <returns>Key of the specified element.</returns>
     protected override object GetElementKey(ConfigurationElement element)
     {
-      var res = (TypeConfigurationElement)element;
+      var type = (TypeConfigurationElement)element;
       // The key joins namespace, name and assembly, so "A.B", "C" and "D" give "A.B.C,D"; any two
       // types that format to the same string count as one entry.
-      return string.Format("{0}.{1},{2}", res.Namespace, res.Name, res.Assembly);
+      return string.Format("{0}.{1},{2}", type.Namespace, type.Name, type.Assembly);
     }
 
     #endregion

@@ -223,7 +223,7 @@ namespace C1.Silverlight.XapOptimizer.UI
 
             // The application assembly is left out of both lists and is held only in
             // ApplicationAssembly.
-            foreach (AssemblyDefinition a in asms.Select(a => a).Except(new[] { context.ApplicationAssembly }))
+            foreach (AssemblyDefinition a in asms.Except(new[] { context.ApplicationAssembly }))
             {
                 if (assemblyFilter(a))
                 {
@@ -243,7 +243,7 @@ namespace C1.Silverlight.XapOptimizer.UI
                 {
                     this.OnProgressChanged(8 + arg.ProgressPercentage);
                 };
-            List<TypeReference> NeededExternal = DependencyHelper.GetExternalToInternalDependencies(context.ReflectionSources, asms, assemblyFilter, phReferenceScan);
+            List<TypeReference> neededExternal = DependencyHelper.GetExternalToInternalDependencies(context.ReflectionSources, asms, assemblyFilter, phReferenceScan);
 
             // These taking rest of the progress
             var phBuildDependencyGraph = new ProgressHelper(65);
@@ -256,7 +256,7 @@ namespace C1.Silverlight.XapOptimizer.UI
 
             // Types used from outside the optimizable set must survive removal, so they are marked
             // after the graph is built.
-            foreach (TypeReference tr in NeededExternal)
+            foreach (TypeReference tr in neededExternal)
             {
                 DependencyHelper.SetRemainOnOptimization(context.Get(tr));
             }
@@ -294,8 +294,8 @@ namespace C1.Silverlight.XapOptimizer.UI
             // Check the license for XAP optimizer.
             XapOptimizerLicensing.CheckLicense();
 
-            var _progressHelper = new ProgressHelper();
-            _progressHelper.ProgressChanged += (sender, args) =>
+            var progressHelper = new ProgressHelper();
+            progressHelper.ProgressChanged += (sender, args) =>
                 {
                     this.OnProgressChanged(args.ProgressPercentage);
                 };
@@ -328,7 +328,7 @@ namespace C1.Silverlight.XapOptimizer.UI
                 }
             }
 
-            OptimizationResult result = DependencyHelper.OptimizeUI(dependencyContext, obfuscationContext, signingContext, this._assemblies, _progressHelper);
+            OptimizationResult result = DependencyHelper.OptimizeUI(dependencyContext, obfuscationContext, signingContext, this._assemblies, progressHelper);
             
             // Read before Compress, because the output path may be the input file itself.
             result.XapSizeBefore = xapHelper.Size;
@@ -352,8 +352,7 @@ namespace C1.Silverlight.XapOptimizer.UI
         /// </summary>
         public IEnumerable<AssemblyDefinition> GetObfuscableAssemblies()
         {
-            // Matches whole assembly names against the list, not name prefixes.
-            return _assemblies.Where(a => !SL2_MS_DLLS_NAME_PREFIXES.Contains(a.AssemblyDefinition.Name.Name))
+            return _assemblies.Where(a => !SL2_MS_DLLS_NAMES.Contains(a.AssemblyDefinition.Name.Name))
                 .Select(awp => awp.AssemblyDefinition);
         }
 
@@ -387,7 +386,7 @@ namespace C1.Silverlight.XapOptimizer.UI
 
         #region Static fields
 
-        private static List<string> SL2_MS_DLLS_NAME_PREFIXES = new List<string>()
+        private static List<string> SL2_MS_DLLS_NAMES = new List<string>()
         {
             "System",
             "Microsoft",
