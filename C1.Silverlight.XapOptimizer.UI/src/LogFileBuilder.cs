@@ -75,15 +75,15 @@ namespace C1.Silverlight.XapOptimizer.UI
             // Matching by LocalName finds the element whatever namespace the template declares;
             // First throws if the template has no head.
             var head = xdoc.Elements().Where(e => e.Name.LocalName == "head").First();
-            XElement metaContentLanguege;
+            XElement metaContentLanguage;
             // A failure while adding the language meta tag is swallowed, and the report is still
             // written without it.
             try
             {
-                metaContentLanguege = new XElement(XName.Get("META", "http://www.w3.org/1999/xhtml"),
+                metaContentLanguage = new XElement(XName.Get("META", "http://www.w3.org/1999/xhtml"),
                                                    new XAttribute("HTTP-EQUIV", "Content-Language"),
                                                    new XAttribute("CONTENT", Properties.Resources.LOG_LANG_META));
-                head.AddFirst(metaContentLanguege);
+                head.AddFirst(metaContentLanguage);
             }
             catch
             { }
@@ -91,7 +91,7 @@ namespace C1.Silverlight.XapOptimizer.UI
             var body = xdoc.Elements().Where(e => e.Name.LocalName == "body").First();
             // Only direct children of body are searched. A child that has attributes but no id,
             // and comes before the match, throws here.
-            var sumaryTitle = body.Elements().Where(e => e.HasAttributes && e.Attribute("id").Value == "sumary_title").First();
+            var summaryTitle = body.Elements().Where(e => e.HasAttributes && e.Attribute("id").Value == "sumary_title").First();
             var datetime    = body.Elements().Where(e => e.HasAttributes && e.Attribute("id").Value == "label_datetime").First();
             var sizeBefore  = body.Elements().Where(e => e.HasAttributes && e.Attribute("id").Value == "label_sizeBefore").First();
             var sizeAfter   = body.Elements().Where(e => e.HasAttributes && e.Attribute("id").Value == "label_sizeAfter").First();
@@ -100,8 +100,8 @@ namespace C1.Silverlight.XapOptimizer.UI
 
             // RemoveAll also strips the label's attributes, id included, so any styling attribute
             // on a label is lost.
-            sumaryTitle.RemoveAll();
-            sumaryTitle.Add(Properties.Resources.LOG_LABEL_TITLE);
+            summaryTitle.RemoveAll();
+            summaryTitle.Add(Properties.Resources.LOG_LABEL_TITLE);
             datetime.RemoveAll();
             datetime.Add(Properties.Resources.LOG_LABEL_DATETIME);
             sizeBefore.RemoveAll();
@@ -142,13 +142,13 @@ namespace C1.Silverlight.XapOptimizer.UI
             var obfuscationTable    = body.Elements().Where(e => e.Name.LocalName == "table" && e.Attribute("id").Value == "obfuscationTable");
             var signingTable        = body.Elements().Where(e => e.Name.LocalName == "table" && e.Attribute("id").Value == "signingTable"    );
 
-            var prunignHeader       = pruningTable.First().Descendants().Where(e => e.HasAttributes && e.Attribute("id") != null && e.Attribute("id").Value == "pruningTable_header").First();
+            var pruningHeader       = pruningTable.First().Descendants().Where(e => e.HasAttributes && e.Attribute("id") != null && e.Attribute("id").Value == "pruningTable_header").First();
             var obfuscationHeader   = obfuscationTable.First().Descendants().Where(e => e.HasAttributes && e.Attribute("id") != null && e.Attribute("id").Value == "obfuscationTable_header").First();
             var signingHeader       = signingTable.First().Descendants().Where(e => e.HasAttributes && e.Attribute("id") != null && e.Attribute("id").Value == "signingTable_header").First();
 
             // RemoveNodes keeps the header's attributes, so its id and styling survive.
-            prunignHeader.RemoveNodes();
-            prunignHeader.Add(Properties.Resources.LOG_PRUNED_TABLE_HEADER);
+            pruningHeader.RemoveNodes();
+            pruningHeader.Add(Properties.Resources.LOG_PRUNED_TABLE_HEADER);
             obfuscationHeader.RemoveNodes();
             obfuscationHeader.Add(Properties.Resources.LOG_OBFUSCATED_TABLE_HEADER);
             signingHeader.RemoveNodes();
@@ -185,11 +185,8 @@ namespace C1.Silverlight.XapOptimizer.UI
                                         };
             foreach (var asm in (from a in splittedPrunedItems select a.Assembly).Distinct())
             {
-                // The per-iteration copy keeps the deferred query bound to this assembly, because
-                // a C# 4 foreach variable is shared by all iterations.
-                var assembly = asm;
                 var assemblyElements = from e in splittedPrunedItems
-                                       where e.Assembly == assembly
+                                       where e.Assembly == asm
                                        select e.Name;
 
                 var assemblyLogElem = CreateAssemblyLogElement(asm, assemblyElements);
@@ -216,9 +213,8 @@ namespace C1.Silverlight.XapOptimizer.UI
                                       };
             foreach (var asm in (from a in splittedObfuscatedItems select a.Assembly).Distinct())
             {
-                var assembly = asm;
                 var assemblyElements = from e in splittedObfuscatedItems
-                                       where e.Assembly == assembly
+                                       where e.Assembly == asm
                                        select e.Name;
 
                 var assemblyLogElem = CreateAssemblyLogElement(asm, assemblyElements);
@@ -232,13 +228,12 @@ namespace C1.Silverlight.XapOptimizer.UI
         {
             var container = new XElement("SigningContainer");
 
-            var splittedItem = new string[2];
             foreach (var item in this.OptimizationResult.SignedAssemblies)
             {
                 // Items are split at every ';'. Field 1 fills the first column and field 0 the
                 // second, so "N/A;Lib.dll" gives "Lib.dll" and the localized not-available text.
                 // An item with no ';' throws IndexOutOfRangeException.
-                splittedItem = item.Split(';');
+                var splittedItem = item.Split(';');
 
                 container.Add(new XElement("tr",
                                 new XElement("td", splittedItem[1]),

@@ -244,7 +244,7 @@ namespace C1.Silverlight.XapOptimizer.UI.ViewModel
         case DependencyNodeViewModelType.Namespace:
           return new NamespacePinnedNode { Assembly = ParentNode.DisplayName, Name = DisplayName };
         case DependencyNodeViewModelType.Resource:
-          var xaml = ((XamlDependencyNode)ChildNodes[0].DependencyNode);
+          var xaml = (XamlDependencyNode)ChildNodes[0].DependencyNode;
           return new ResourcePinnedNode { Assembly = ParentNode.DisplayName, Name = xaml.ResourceName };
         case DependencyNodeViewModelType.Class:
         case DependencyNodeViewModelType.ResourceElement:

@@ -23,9 +23,9 @@ namespace C1.Silverlight.XapOptimizer.UI.ViewModel
       // FileInfo throws on a null, empty or malformed path. The file does not have to exist. Name
       // includes the extension, and FullName is resolved against the current directory when the
       // path is relative.
-      FileInfo location_info = new FileInfo(location);
-      this.ProjectName = location_info.Name;
-      this.ProjectPath = location_info.FullName;
+      FileInfo locationInfo = new FileInfo(location);
+      this.ProjectName = locationInfo.Name;
+      this.ProjectPath = locationInfo.FullName;
     }
 
     /// <summary>

@@ -177,16 +177,16 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
                     resourceNode.IsOptimizable = true;
                     resourceNode.ParentNode = assembly;
                     assembly.ChildNodes.Add(resourceNode);
-                    IEnumerable<XamlDependencyNode> namespaceXamlNodes = XapOptimizerProject.Current.DependencyAnalysisContext.XamlDependencyNodes
+                    IEnumerable<XamlDependencyNode> resourceXamlNodes = XapOptimizerProject.Current.DependencyAnalysisContext.XamlDependencyNodes
                         .Where(xamlNode => xamlNode.Assembly.Name.Name == assembly.DisplayName && xamlNode.ResourceName == resource);
-                    var node = namespaceXamlNodes.Select(xamlNode => new DependencyNodeViewModel(
+                    var elementNodes = resourceXamlNodes.Select(xamlNode => new DependencyNodeViewModel(
                         applicationNode,
                         xamlNode)
                     {
                         IsOptimizable = true,
                         ParentNode = resourceNode
                     });
-                    resourceNode.ChildNodes = node.ToList();
+                    resourceNode.ChildNodes = elementNodes.ToList();
                 }
 
                 worker.ReportProgress(10 + count * 80 / assemblyNodes.Count);
@@ -274,7 +274,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
             XamlDependencyNode xamlDependencyNode = selectedNode.DependencyNode as XamlDependencyNode;
             if (xamlDependencyNode != null)
             {
-                var xElement = DependencyHelper.GetXamlContentFromNode(selectedNode.DependencyNode as XamlDependencyNode);
+                var xElement = DependencyHelper.GetXamlContentFromNode(xamlDependencyNode);
                 if (xElement != null)
                 {
                     this.xamlRichTextBox.Document = this.GetDocumentFromXaml(xElement.ToString());
@@ -331,7 +331,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
                 return;
             }
 
-            var viewModel = (this.DataContext as PruningViewModel);
+            var viewModel = this.DataContext as PruningViewModel;
             IEnumerable<DependencyNodeViewModel> allNodes = viewModel.DependencyNodes.GetAllNodes();
 
             if (dependantNode.DependencyNode is TypeDependencyNode)
@@ -363,7 +363,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
 
                 var assemblyNode = allNodes.Where(n => n.DependencyNodeViewModelType == DependencyNodeViewModelType.Assembly && n.DisplayName == xamlNode.Assembly.Name.Name).First();
                 var resourceNode = allNodes.Where(n => { return n.DependencyNodeViewModelType == DependencyNodeViewModelType.Resource && n.DisplayName == string.Format(CultureInfo.CurrentUICulture, Properties.Resources.PRUNING_RESOURCE_ID, xamlNode.ResourceName) && assemblyNode.ChildNodes.Contains(n); }).First();
-                var xamlSignification = allNodes.Where(n => n.DependencyNodeViewModelType == DependencyNodeViewModelType.ResourceElement && n.DisplayName == xamlNode.ToString() && resourceNode.ChildNodes.Contains(n)).First();
+                var elementNode = allNodes.Where(n => n.DependencyNodeViewModelType == DependencyNodeViewModelType.ResourceElement && n.DisplayName == xamlNode.ToString() && resourceNode.ChildNodes.Contains(n)).First();
 
                 TreeViewItem assemblyItem = (TreeViewItem)pruningTree.ItemContainerGenerator.ContainerFromItem(assemblyNode);
                 assemblyItem.IsExpanded = true;
@@ -373,7 +373,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
                 resourceItem.IsExpanded = true;
                 resourceItem.UpdateLayout();
 
-                TreeViewItem xamlItem = (TreeViewItem)resourceItem.ItemContainerGenerator.ContainerFromItem(xamlSignification);
+                TreeViewItem xamlItem = (TreeViewItem)resourceItem.ItemContainerGenerator.ContainerFromItem(elementNode);
                 xamlItem.Focus();
             }
         }

@@ -22,7 +22,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
   public partial class SigningControl : UserControl
   {
     private const string SNK_EXTENSION = "snk";
-    private const string SNK_EXTENSION_BRAKETS = @"(*.snk)|*.snk";
+    private const string SNK_FILTER = @"(*.snk)|*.snk";
 
     /// <summary>
     /// Shared by every key-file combo box in the grid. The three command entries come first and
@@ -93,7 +93,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
           details.PropertyChanged += SigningDetails_PropertyChanged;
           XapOptimizerProject.Current.SigningContext.SigningDetails.Add(details);
         }
-        foreach (var item in ((DependencyAnalysisContext)XapOptimizerProject.Current.DependencyAnalysisContext).OptimizableAssemblies)
+        foreach (var item in XapOptimizerProject.Current.DependencyAnalysisContext.OptimizableAssemblies)
         {
           SigningDetails details = new SigningDetails()
           {
@@ -155,9 +155,9 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
         return;
       }
 
-      foreach (SigningDetails ctx in XapOptimizerProject.Current.SigningContext.SigningDetails)
+      foreach (SigningDetails details in XapOptimizerProject.Current.SigningContext.SigningDetails)
       {
-        ctx.EnableSigning = true;
+        details.EnableSigning = true;
       }
     }
 
@@ -171,9 +171,9 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
         return;
       }
 
-      foreach (SigningDetails ctx in XapOptimizerProject.Current.SigningContext.SigningDetails)
+      foreach (SigningDetails details in XapOptimizerProject.Current.SigningContext.SigningDetails)
       {
-        ctx.EnableSigning = false;
+        details.EnableSigning = false;
       }
     }
 
@@ -202,7 +202,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
         SaveFileDialog sfd = new SaveFileDialog();
         sfd.AddExtension = true;
         sfd.DefaultExt = SNK_EXTENSION;
-        sfd.Filter = String.Format(CultureInfo.CurrentUICulture, C1.Silverlight.XapOptimizer.UI.Properties.Resources.SIGNING_DIALOG_SNK_FILES, SNK_EXTENSION_BRAKETS);
+        sfd.Filter = String.Format(CultureInfo.CurrentUICulture, C1.Silverlight.XapOptimizer.UI.Properties.Resources.SIGNING_DIALOG_SNK_FILES, SNK_FILTER);
         bool? dialogResult = sfd.ShowDialog();
         if (dialogResult.HasValue && dialogResult.Value)
         {
@@ -249,7 +249,7 @@ namespace C1.Silverlight.XapOptimizer.UI.View.Controls
         ofd.CheckFileExists = true;
         ofd.CheckPathExists = true;
         ofd.DefaultExt = SNK_EXTENSION;
-        ofd.Filter = String.Format(CultureInfo.CurrentUICulture, C1.Silverlight.XapOptimizer.UI.Properties.Resources.SIGNING_DIALOG_SNK_FILES, SNK_EXTENSION_BRAKETS);
+        ofd.Filter = String.Format(CultureInfo.CurrentUICulture, C1.Silverlight.XapOptimizer.UI.Properties.Resources.SIGNING_DIALOG_SNK_FILES, SNK_FILTER);
         ofd.Multiselect = false;
         bool? dialogResult = ofd.ShowDialog();
         if (dialogResult.HasValue && dialogResult.Value)
