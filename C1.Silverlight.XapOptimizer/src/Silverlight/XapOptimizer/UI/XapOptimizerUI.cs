@@ -263,11 +263,11 @@ namespace C1.Silverlight.XapOptimizer.UI
 
             // Types of assembly-level attributes are kept as well, because these attributes are
             // not reached through type dependencies.
-            foreach (AssemblyDefinition p in asms)
+            foreach (AssemblyDefinition assembly in asms)
             {
-                for (int i = 0; i < p.CustomAttributes.Count; i++)
+                for (int i = 0; i < assembly.CustomAttributes.Count; i++)
                 {
-                    CustomAttribute ca = p.CustomAttributes[i];
+                    CustomAttribute ca = assembly.CustomAttributes[i];
                     DependencyHelper.SetRemainOnOptimization(context.Get(ca.Constructor.DeclaringType));
                 }
             }
